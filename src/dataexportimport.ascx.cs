@@ -19,7 +19,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
     {
         private void ProcessUploadedExcel()
         {
-            var excelf = PortalSettings.HomeDirectory + "recycler/";
+            var excelf = PortalSettings.HomeDirectory + "LanraVexNews/Import/";
 
 
             var fullPath = Server.MapPath(excelf + hfUploadedFile.Value);

@@ -68,7 +68,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                 string zipFilePath = currentUploadDirectory + zipFileName;
 
                 int exportFileNameInt = 1;
-                while (System.IO.File.Exists(Server.MapPath(filePath)) && System.IO.File.Exists(Server.MapPath(zipFilePath))) {
+                while (System.IO.File.Exists(Server.MapPath(filePath)) || System.IO.File.Exists(Server.MapPath(zipFilePath))) {
                     fileName = tbExportFileName.Text + exportFileNameInt.ToString() + ResourceTable.Values.Get(12414);
                     zipFileName = tbExportFileName.Text + exportFileNameInt.ToString() + ResourceTable.Values.Get(12500);
                     filePath = currentUploadDirectory + fileName;

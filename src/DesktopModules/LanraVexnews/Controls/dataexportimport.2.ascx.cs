@@ -12,7 +12,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
     {
         protected void btnCancelImport_Click(object sender, EventArgs e)
         {
-            String uploaddir = PortalSettings.HomeDirectory + "LanraVex_News/Import/";
+            String uploaddir = PortalSettings.HomeDirectory + "LanraVexNews/Import/";
             String uploadFolder = Path.GetFullPath(Server.MapPath(uploaddir));
             if (!uploadFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {

@@ -76,7 +76,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
 
         private void DeleteUploadedFile()
         {
-            FileHelper.DeleteFile(Server.MapPath(ControlPath + hfUploadedFile.Value));
+            FileHelper.DeleteFile(Server.MapPath(PortalSettings.HomeDirectory + SettingsController.NewsModuleSettings.importArtDirectory + hfUploadedFile.Value));
             hfUploadedFile.Value = string.Empty;
         }
 
@@ -225,7 +225,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
 
         protected void btnXMLFileUpload_Click(object sender, System.EventArgs e)
         {
-            string dest = PortalSettings.HomeDirectory + "tmpuploads/";
+            string dest = PortalSettings.HomeDirectory + SettingsController.NewsModuleSettings.importArtDirectory;
 
             if (!Directory.Exists(Server.MapPath(dest)))
             {
@@ -238,7 +238,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
             if (fuXMLFileUpload.HasFile)
             {
                 string sExt = Path.GetExtension(fuXMLFileUpload.FileName);
-                if (sExt.ToLower() == ".xls")
+                if (sExt.ToLower() == ".xml")
                 {
                     fuXMLFileUpload.SaveAs(Server.MapPath(dest + Path.GetFileName(fuXMLFileUpload.PostedFile.FileName)));
                     hfUploadedFile.Value = Path.GetFileName(fuXMLFileUpload.PostedFile.FileName);
