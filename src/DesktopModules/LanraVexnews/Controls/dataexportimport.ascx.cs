@@ -249,6 +249,8 @@ namespace EvriRen.Modules.LanraVexNews.Controls
                     }
 
                     BindImportFiles();
+                    ddlImportXMLFile.SelectedValue = hfUploadedFile.Value;
+                    ddlImportXMLFile_SelectedIndexChanged(null, null);
                     rblImportModeSelect.SelectedValue = "importxml";
                     rblImportModeSelect_SelectedIndexChanged(null, null);
                 }

@@ -179,6 +179,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
                 foreach (FileInfo file in files)
                     listXmlFiles.Add(new ListItem(file.Name, file.Name));
             }
+            ddlImportXMLFile.Items.Clear();
             if (listXmlFiles.Count == 0)
             {
                 btnImportFromExistingXML.Enabled = false;
@@ -189,7 +190,6 @@ namespace EvriRen.Modules.LanraVexNews.Controls
                 btnImportFromExistingXML.Enabled = true;
                 ddlImportXMLFile.Enabled = true;
                 listXmlFiles.Sort(new Comparison<ListItem>((ListItem a, ListItem b) => b.Text.CompareTo(a.Text)));
-                ddlImportXMLFile.Items.Clear();
                 ddlImportXMLFile.DataSource = listXmlFiles;
                 ddlImportXMLFile.DataTextField = "Text";
                 ddlImportXMLFile.DataValueField = "Value";
