@@ -99,5 +99,38 @@ namespace LanraVexNews.Tests
             Assert.Equal("Match report", Titles(ExportedXml("twice.xml"))[0]);
             Assert.Equal("Changed", Titles(ExportedXml("twice1.xml"))[0]);
         }
+
+        [Fact]
+        public void ExportsGalleriesEventsMapsCustomFieldsAndArticleLinks()
+        {
+            Seed.Reset();
+            Screen.Sql(@"INSERT INTO LanraVexNewsPortalSettings (PortalID, EnableGalleryIntegration, GalleryDisplayData) VALUES (0, 1, 'Lightbox');
+                INSERT INTO LanraVexNewsGalleries (PortalID, Title, GalleryType) VALUES (0, 'Photos', 'Lightbox');
+                INSERT INTO LanraVexNewsGalleryMedia (GalleryID, Title, MediaType, FileURL, ImageURL, InfoXML) VALUES (1, 'Goal', 'Image', '/Portals/0/LanraVexNews/Articles/1/photo.jpg', '/Portals/0/LanraVexNews/Articles/1/photo.jpg', '<Info>x</Info>');
+                INSERT INTO LanraVexNewsGallerySettings (PortalID, ModuleID, ArticleID, GalleryType, ThumbWidth) VALUES (0, 1, 1, 'Lightbox', 200);
+                UPDATE LanraVexNews SET ArticleGalleryID = 1, EventArticle = 1 WHERE ArticleID = 1;
+                INSERT INTO LanraVexNewsEventsData (ArticleID, StartDate, WholeDay, Location) VALUES (1, '2026-03-12 10:00:00.000', 1, 'Stadium');
+                INSERT INTO LanraVexNewsGoogleMapsData (ArticleID, Latitude, Longitude) VALUES (1, 45.5, 13.25);
+                INSERT INTO LanraVexNewsCustomFieldsGroups (PortalID, Name) VALUES (0, 'Main');
+                INSERT INTO LanraVexNewsCustomFields (GroupID, Name, FieldType) VALUES (1, 'Attachment', 'FileList');
+                INSERT INTO LanraVexNewsCustomFieldsValues (ArticleID, CustomFieldID, Value) VALUES (1, 1, 'cf.txt');
+                INSERT INTO LanraVexNewsLinks (ArticleID, LinkType, LinkTitle, TabID, ModuleID, LinkedArticleID) VALUES (1, 2, 'Other', 1, 1, 2), (1, 1, 'Page', 5, NULL, NULL);");
+            Directory.CreateDirectory(Path.Combine(Screen.Root, "run/site/Portals/0/LanraVexNews/CustomFields/1"));
+            File.WriteAllText(Path.Combine(Screen.Root, "run/site/Portals/0/LanraVexNews/CustomFields/1/cf.txt"), "cf");
+            Export("rich", zip: true);
+
+            var xml = ExportedXml("rich.xml");
+            Assert.Equal("Photos", (string)xml.Root.Element("PortalData").Element("GalleryIntegration").Element("LightboxGalleries").Element("Gallery").Element("Title"));
+            Assert.Equal("Main", (string)xml.Root.Element("ModuleData").Element("CustomFieldGroups").Element("CustomFieldGroup").Element("Name"));
+            var article = xml.Root.Element("Articles").Elements("Article").First();
+            Assert.Equal("Stadium", (string)article.Element("ArticleEvent").Element("Location"));
+            Assert.Equal("45.5", (string)article.Element("GoogleMaps").Element("GoogleMap").Element("Latitude"));
+            Assert.Equal("x", (string)article.Element("GalleryMedia").Element("Media").Element("Info"));
+            Assert.Equal("200", (string)article.Element("GallerySettings").Element("LightboxSettings").Element("ThumbWidth"));
+            Assert.Equal("/Portals/0/LanraVexNews/CustomFields/1/cf.txt", (string)article.Element("CustomFieldFiles").Element("CustomFieldFile").Element("FilePath"));
+            Assert.Equal("/Default.aspx?tabid=1&mid=1&ArticleID=2;/Default.aspx?tabid=5;", (string)article.Element("ArticleLinks"));
+            using (var zip = ZipFile.OpenRead(Path.Combine(Screen.ImportFolder, "rich.zip")))
+                Assert.Contains("CustomFields/1/cf.txt", zip.Entries.Select(e => e.FullName));
+        }
     }
 }

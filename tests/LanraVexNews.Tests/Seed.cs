@@ -12,7 +12,9 @@ namespace LanraVexNews.Tests
         {
             Screen.Sql(@"DELETE FROM LanraVexNews; DELETE FROM LanraVexNewsCategoryList; DELETE FROM LanraVexNewsCategories;
                 DELETE FROM LanraVexNewsTags; DELETE FROM LanraVexNewsTagsItems; DELETE FROM LanraVexNewsDocuments; DELETE FROM LanraVexNewsDocumentsItems;
-                DELETE FROM LanraVexNewsLinks; DELETE FROM sqlite_sequence;
+                DELETE FROM LanraVexNewsLinks; DELETE FROM LanraVexNewsPortalSettings; DELETE FROM LanraVexNewsGalleries; DELETE FROM LanraVexNewsGalleryMedia;
+                DELETE FROM LanraVexNewsGallerySettings; DELETE FROM LanraVexNewsEventsData; DELETE FROM LanraVexNewsGoogleMapsData; DELETE FROM LanraVexNewsCustomFieldsGroups;
+                DELETE FROM LanraVexNewsCustomFields; DELETE FROM LanraVexNewsCustomFieldsValues; DELETE FROM sqlite_sequence;
                 INSERT INTO LanraVexNewsCategoryList (CategoryID, PortalID, CategoryName, ParentCategory, Position, Level) VALUES
                     (1, 0, 'News', 0, 1, 0), (2, 0, 'Sport', 0, 2, 0), (3, 0, 'Local', 1, 1, 1);
                 INSERT INTO LanraVexNews (ArticleID, PortalID, UserID, Title, Summary, Article, ArticleImage, DateAdded, LastModified, PublishDate, Active, EventArticle) VALUES
