@@ -27,7 +27,6 @@ namespace EvriRen.Modules.LanraVexNews
         {
             public static string importArtDirectory = "LanraVexNews/Import/";
 
-            public int ModuleID { get; set; }
             public int PermissionsPMSource { get; set; }
             public int ArticlePMSource { get; set; }
         }
@@ -65,7 +64,7 @@ namespace EvriRen.Modules.LanraVexNews
 
         public NewsModuleSettings GetModuleSettings(NewsPortalSettings portalSettings, int moduleId, bool useCache)
         {
-            var settings = new NewsModuleSettings { ModuleID = moduleId };
+            var settings = new NewsModuleSettings();
             using (SqlConnection con = EDNNewsConnectionManager.GetDBConnection())
             using (var cmd = new SqlCommand("SELECT CustomResxFolder, PermissionsPMSource, ArticlePMSource FROM " + EDNNewsConnectionManager.GetOwnerAndQualifier() + "LanraVexNewsModules WHERE ModuleID = @ModuleID", con))
             {
