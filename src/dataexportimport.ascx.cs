@@ -34,7 +34,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
 
                 var connectionString = string.Empty;
 
-                if (isXMLFILE)
+                if (isExcelFile)
                 {
                 connectionString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source={0};Extended Properties=\"Excel 11.0;IMEX=1;\"";
                 }
