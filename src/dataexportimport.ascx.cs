@@ -22,7 +22,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
             var excelf = PortalSettings.HomeDirectory + "LanraVexNews/Import/";
 
 
-            var fullPath = Server.MapPath(excelf + hfUploadedFile.Value);
+            var fullPath = Server.MapPath(excelf + Path.GetFileName(hfUploadedFile.Value));
             var ext = Path.GetExtension(excelf + hfUploadedFile.Value);
 
             bool isXMLFILE = false, isExcelFile = false;
@@ -36,7 +36,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
 
                 if (isExcelFile)
                 {
-                connectionString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source={0};Extended Properties=\"Excel 11.0;IMEX=1;\"";
+                connectionString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source={0};Extended Properties=\"Excel 8.0;IMEX=1;\"";
                 }
                 else {
                 connectionString = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source={0};Extended Properties=\"Excel 12.0;IMEX=1;\"";
@@ -105,108 +105,108 @@ namespace EvriRen.Modules.LanraVexNews.Controls
                             {
                                 case "articleid":
                                     Import = true;
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - If this value is available, new record will be overwritten.</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - If this value is available, new record will be overwritten.</li>");
                                     break;
                                 case "originalarticleid":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Required and used for reference</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Required and used for reference</li>");
                                     break;
                                 case "portalid":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - New PortalID</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - New PortalID</li>");
                                     break;
                                 case "tabid":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - This will update master list detail page TabID</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - This will update master list detail page TabID</li>");
                                     break;
                                 case "authordisplayname":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Author's Display Name</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Author's Display Name</li>");
                                     break;
                                 case "authoruserid":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Author's User ID</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Author's User ID</li>");
                                     break;
                                 case "articledate":
                                 case "createddate":
                                 case "lastmodified":
                                 case "publisheddate":
                                 case "stoppublishdate":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Any date (string) time value MM/DD/YYYY HH:NN:SS or MM/DD/YYYY</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Any date (string) time value MM/DD/YYYY HH:NN:SS or MM/DD/YYYY</li>");
                                     break;
                                 case "title":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Article's Title</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Article's Title</li>");
                                     break;
                                 case "description":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Article's Description</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Article's Description</li>");
                                     break;
                                 case "contentsummary":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Article's Content Summary</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Article's Content Summary</li>");
                                     break;
                                 case "content":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Article's Content</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Article's Content</li>");
                                     break;
                                 case "coveragefrom":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Only numeric value. Eg: 4</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Only numeric value. Eg: 4</li>");
                                     break;
                                 case "coverageto":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Only numeric value. Eg: 10</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Only numeric value. Eg: 10</li>");
                                     break;
                                 case "additionalurl":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Additional URL Argument</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Additional URL Argument</li>");
                                     break;
                                 case "rewriteurl":
-                                    sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - SEO Friendly URL Alias handle</li>");
+                                    sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - SEO Friendly URL Alias handle</li>");
                                     break;
                                 
                                 default:
                                     if (dc.ColumnName.ToLower().Trim().StartsWith("fields_"))
                                     {
-                                        var splName = dc.ColumnName.ToLower().Trim().Replace("_article", "_Mod").Replace("articl_", "_mod").Replace("fields_", "");
-                                        var arrSplName = splName.Split("_mod".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                        var splName = dc.ColumnName.ToLower().Trim().Replace("_article", "_mod").Replace("articl_", "_mod").Replace("fields_", "");
+                                        var arrSplName = splName.Split(new string[] { "_mod" }, StringSplitOptions.RemoveEmptyEntries);
                                         if (arrSplName.Length == 3)
                                         {
-                                            sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Custom Unknown LanraVexNews field name</li>");
+                                            sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Custom Unknown LanraVexNews field name</li>");
                                         }
                                         else
                                         {
-                                            sb.AppendLine("<li>" + dc.ColumnName + " - (invalid) -- field format is incorrect</li>");
+                                            sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (invalid) -- field format is incorrect</li>");
                                         }
                                     }
                                     else if (dc.ColumnName.ToLower().Trim().StartsWith("multitext_"))
                                     {
-                                        sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Unknown LanraVexNews custom Multitext field name as String. Eg: rtc:1;#Reconnaissance</li>");
+                                        sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Unknown LanraVexNews custom Multitext field name as String. Eg: rtc:1;#Reconnaissance</li>");
                                     }
                                     else if (dc.ColumnName.ToLower().Trim().StartsWith("numbertext_"))
                                     {
-                                        sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Unknown LanraVexNews custom field as System Number value. Eg: Integer, Decimal, Double</li>");
+                                        sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Unknown LanraVexNews custom field as System Number value. Eg: Integer, Decimal, Double</li>");
                                     }
                                     else if (dc.ColumnName.ToLower().Trim().StartsWith("dropdownlist_"))
                                     {
-                                        sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Unknown LanraVexNews custom Dropdown field name as string. Eg:  lkup:CatNames;#Harlow</li>");
+                                        sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Unknown LanraVexNews custom Dropdown field name as string. Eg:  lkup:CatNames;#Harlow</li>");
                                     }
                                     else if (dc.ColumnName.ToLower().Trim().StartsWith("checkboxlist_"))
                                     {
-                                        sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Unknown LanraVexNews custom CheckboxList separated by comma. Eg: rtc:1;#Reconnaissance,rtc:2;#Security</li>");
+                                        sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Unknown LanraVexNews custom CheckboxList separated by comma. Eg: rtc:1;#Reconnaissance,rtc:2;#Security</li>");
                                     }
                                     else if (dc.ColumnName.ToLower().Trim().StartsWith("radiobuttonlist_"))
                                     {
-                                        sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Unknown LanraVexNews custom RadioButtonList field name </li>");
+                                        sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Unknown LanraVexNews custom RadioButtonList field name </li>");
                                     }
                                     else if (dc.ColumnName.ToLower().Trim().StartsWith("text_"))
                                     {
-                                        sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Unknown LanraVexNews custom Text field name</li>");
+                                        sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Unknown LanraVexNews custom Text field name</li>");
                                     }
                                     else if (dc.ColumnName.ToLower().Trim().StartsWith("notetext_"))
                                     {
-                                        sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Unknown LanraVexNews custom NoteText field name</li>");
+                                        sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Unknown LanraVexNews custom NoteText field name</li>");
                                     }
                                     else if (dc.ColumnName.ToLower().Trim().StartsWith("imagelist_"))
                                     {
-                                        sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Unknown LanraVexNews custom ImageList field name</li>");
+                                        sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Unknown LanraVexNews custom ImageList field name</li>");
                                     }
                                     else if (dc.ColumnName.ToLower().Trim().StartsWith("filelist_"))
                                     {
-                                        sb.AppendLine("<li>" + dc.ColumnName + " - (valid) - Unknown LanraVexNews custom FileList field name</li>");
+                                        sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (valid) - Unknown LanraVexNews custom FileList field name</li>");
                                     }
                                     else
                                     {
-                                        sb.AppendLine("<li>" + dc.ColumnName + " - (invalid) -- field format is incorrect</li>");
+                                        sb.AppendLine("<li>" + HttpUtility.HtmlEncode(dc.ColumnName) + " - (invalid) -- field format is incorrect</li>");
                                     }
 
                                     break;

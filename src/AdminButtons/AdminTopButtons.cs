@@ -15,7 +15,8 @@ namespace EvriRen.Modules.LanraVexNews.AdminButtons
             bool showDashboard, bool showArticles, bool showAddArticle, string cssClass, string currentControl,
             bool useNoSkin, string customResxFolder)
         {
-            string baseUrl = Globals.NavigateURL(tabId) + "&mid=" + moduleId + (useNoSkin ? "&SkinSrc=" + HttpUtility.UrlEncode("[G]Skins/_default/No Skin") : string.Empty);
+            string baseUrl = Globals.NavigateURL(tabId);
+            baseUrl += (baseUrl.Contains("?") ? "&" : "?") + "mid=" + moduleId + (useNoSkin ? "&SkinSrc=" + HttpUtility.UrlEncode("[G]Skins/_default/No Skin") : string.Empty);
             var sb = new StringBuilder("<div class=\"edn_adminTopButtons" + (string.IsNullOrEmpty(cssClass) ? string.Empty : " " + cssClass) + "\">");
             if (showDashboard)
                 sb.Append(Button(baseUrl + "&ctl=dashboard", "Dashboard", currentControl == "dashboard.ascx"));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text;
 using DotNetNuke.Entities.Portals;
 
 namespace EvriRen.Modules.LanraVexNews
@@ -76,7 +77,11 @@ namespace EvriRen.Modules.LanraVexNews
             using (var cmd = new SqlCommand(string.Format(sql, EDNNewsConnectionManager.GetOwnerAndQualifier()), con))
             {
                 cmd.Parameters.Add("@PortalID", SqlDbType.Int).Value = portalId;
-                return Convert.ToString(cmd.ExecuteScalar());
+                var xml = new StringBuilder();
+                using (SqlDataReader reader = cmd.ExecuteReader())
+                    while (reader.Read())
+                        xml.Append(reader.GetString(0)); // SQL Server returns FOR XML in rows of about 2000 characters
+                return xml.ToString();
             }
         }
 

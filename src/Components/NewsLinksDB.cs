@@ -56,7 +56,10 @@ namespace EvriRen.Modules.LanraVexNews
             if (useFriendlyUrls)
                 url = "/tabid/" + tab + "/mid/" + module + "/ArticleID/" + articleId + "/" + (string.IsNullOrEmpty(titleLink) ? "Default" : titleLink) + ".aspx";
             else
-                url = Globals.NavigateURL(tab) + "&mid=" + module + "&ArticleID=" + articleId;
+            {
+                url = Globals.NavigateURL(tab);
+                url += (url.Contains("?") ? "&" : "?") + "mid=" + module + "&ArticleID=" + articleId;
+            }
             if (!string.IsNullOrEmpty(categoryId))
                 url += (url.Contains("?") ? "&" : "?") + "CategoryID=" + categoryId;
             if (!string.IsNullOrEmpty(language))

@@ -253,6 +253,9 @@ static class Program
         var decl = Enumerable.Range(0, n).Select(i => r.GetDataTypeName(i).Split('(')[0].Trim().ToUpperInvariant()).ToArray();
         var rows = new List<object[]>();
         while (r.Read()) { var v = new object[n]; r.GetValues(v); rows.Add(v); }
+        // SQL Server sends a top-level FOR XML result in rows of at most 2033 characters
+        if (n == 1 && r.GetName(0) == "XML_F52E2B61-18A1-11d1-B105-00805F49916B" && rows.Count == 1 && rows[0][0] is string xml)
+            rows = Enumerable.Range(0, (xml.Length + 2032) / 2033).Select(i => new object[] { xml.Substring(i * 2033, Math.Min(2033, xml.Length - i * 2033)) }).ToList();
         var kinds = new char[n];
         o.B(0x81).U16(n);
         for (int i = 0; i < n; i++)

@@ -114,13 +114,15 @@ namespace LanraVexNews.Tests
                 INSERT INTO LanraVexNewsCustomFieldsGroups (PortalID, Name) VALUES (0, 'Main');
                 INSERT INTO LanraVexNewsCustomFields (GroupID, Name, FieldType) VALUES (1, 'Attachment', 'FileList');
                 INSERT INTO LanraVexNewsCustomFieldsValues (ArticleID, CustomFieldID, Value) VALUES (1, 1, 'cf.txt');
-                INSERT INTO LanraVexNewsLinks (ArticleID, LinkType, LinkTitle, TabID, ModuleID, LinkedArticleID) VALUES (1, 2, 'Other', 1, 1, 2), (1, 1, 'Page', 5, NULL, NULL);");
+                INSERT INTO LanraVexNewsLinks (ArticleID, LinkType, LinkTitle, TabID, ModuleID, LinkedArticleID) VALUES (1, 2, 'Other', 1, 1, 2), (1, 1, 'Page', 5, NULL, NULL);
+                WITH RECURSIVE n(i) AS (SELECT 2 UNION ALL SELECT i + 1 FROM n WHERE i < 100) INSERT INTO LanraVexNewsTags (TagID, PortalID, Name) SELECT i, 0, 'Tag ' || i FROM n;");
             Directory.CreateDirectory(Path.Combine(Screen.Root, "run/site/Portals/0/LanraVexNews/CustomFields/1"));
             File.WriteAllText(Path.Combine(Screen.Root, "run/site/Portals/0/LanraVexNews/CustomFields/1/cf.txt"), "cf");
             Export("rich", zip: true);
 
             var xml = ExportedXml("rich.xml");
             Assert.Equal("Photos", (string)xml.Root.Element("PortalData").Element("GalleryIntegration").Element("LightboxGalleries").Element("Gallery").Element("Title"));
+            Assert.Equal(100, xml.Root.Element("PortalData").Element("Tags").Elements("Tag").Count());
             Assert.Equal("Main", (string)xml.Root.Element("ModuleData").Element("CustomFieldGroups").Element("CustomFieldGroup").Element("Name"));
             var article = xml.Root.Element("Articles").Elements("Article").First();
             Assert.Equal("Stadium", (string)article.Element("ArticleEvent").Element("Location"));

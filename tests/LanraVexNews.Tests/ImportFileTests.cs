@@ -36,6 +36,8 @@ namespace LanraVexNews.Tests
             Assert.Equal("IncorrectFileType", screen.Click("btnXMLFileUpload", ("fuXMLFileUpload", "data.xls", Bytes("x"))).Text("lblImportMainMessage"));
             Assert.Equal("NoFileSelected", screen.Click("btnXMLFileUpload").Text("lblImportMainMessage"));
             Assert.Empty(Directory.GetFiles(Screen.ImportFolder));
+            screen.Click("btnXMLFileUpload", ("fuXMLFileUpload", "data.xml", Bytes("<x/>")), ("fuZipFileUpload", "notes.txt", Bytes("x")));
+            Assert.Equal(new[] { "data.xml" }, Directory.GetFiles(Screen.ImportFolder).Select(Path.GetFileName));
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace LanraVexNews.Tests
             Seed.Reset();
             Directory.CreateDirectory(Screen.ImportFolder);
             File.WriteAllText(Path.Combine(Screen.ImportFolder, "broken.xml"), "<LanraVexNews><Articles>" +
-                "<Article><ArticleID>8</ArticleID><Title>Kept</Title><PublishDate>2026-06-01T10:00:00</PublishDate><AuthorUsername>nobody</AuthorUsername></Article>" +
+                "<Article><ArticleID>8</ArticleID><Title>Kept</Title><ArticleImage>/web.config</ArticleImage><PublishDate>2026-06-01T10:00:00</PublishDate><AuthorUsername>nobody</AuthorUsername></Article>" +
                 "<Article><ArticleID>9</ArticleID><PublishDate>not a date</PublishDate></Article></Articles></LanraVexNews>");
             var screen = ImportForm("broken.xml", "1").Set("ddlAuthors", "0").Click("btnImportFromExistingXML");
             Assert.Equal("Import finished: 1 articles imported, 1 skipped.", screen.Text("lblImportMainMessage"));
@@ -71,6 +71,7 @@ namespace LanraVexNews.Tests
             Assert.Equal("Kept", (string)kept.Element("Title"));
             Assert.Equal("host", (string)kept.Element("AuthorUsername"));
             Assert.Equal("News", Category(kept));
+            Assert.False(File.Exists(Path.Combine(Screen.Root, "run/site/Portals/0/LanraVexNews/Articles/4/web.config")));
         }
     }
 }

@@ -76,7 +76,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
 
         private void DeleteUploadedFile()
         {
-            FileHelper.DeleteFile(Server.MapPath(PortalSettings.HomeDirectory + SettingsController.NewsModuleSettings.importArtDirectory + hfUploadedFile.Value));
+            FileHelper.DeleteFile(Server.MapPath(PortalSettings.HomeDirectory + SettingsController.NewsModuleSettings.importArtDirectory + Path.GetFileName(hfUploadedFile.Value)));
             hfUploadedFile.Value = string.Empty;
         }
 
@@ -105,6 +105,11 @@ namespace EvriRen.Modules.LanraVexNews.Controls
 
             categoryTree = new CategoryTreeView(PortalId, ModuleId, phDinamicTreeView);
             categoryTree.Create(null, TreeViewDDLSelect.Search_CategorySelect, true, null);
+        }
+
+        protected void Page_Unload(object sender, System.EventArgs e)
+        {
+            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(ResolveAssembly);
         }
 
         protected void Page_Load(object sender, System.EventArgs e)
@@ -242,7 +247,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
                 {
                     fuXMLFileUpload.SaveAs(Server.MapPath(dest + Path.GetFileName(fuXMLFileUpload.PostedFile.FileName)));
                     hfUploadedFile.Value = Path.GetFileName(fuXMLFileUpload.PostedFile.FileName);
-                    if (fuZipFileUpload.HasFile)
+                    if (fuZipFileUpload.HasFile && Path.GetExtension(fuZipFileUpload.FileName).ToLower() == ".zip")
                     {
                         fuZipFileUpload.SaveAs(Server.MapPath(dest + Path.GetFileName(fuZipFileUpload.PostedFile.FileName)));
                         

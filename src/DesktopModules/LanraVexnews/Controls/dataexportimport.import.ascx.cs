@@ -165,7 +165,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
             return categoryIds;
         }
 
-        /// <summary>Copies the article's image from the export's ZIP, else from where the file says it is, to the new article's folder.</summary>
+        /// <summary>Copies the article's image from the export's ZIP, else from where the file says it is in the portal's folder, to the new article's folder.</summary>
         private void CopyArticleImage(string zipPath, string oldArticleId, string image, int articleId)
         {
             string targetFolder = Server.MapPath(PortalSettings.HomeDirectory + ResourceTable.Values.Get(55124) + articleId + "/");
@@ -185,8 +185,9 @@ namespace EvriRen.Modules.LanraVexNews.Controls
                     }
                 }
             }
-            string localImage = Server.MapPath(image);
-            if (File.Exists(localImage) && localImage != targetFile)
+            string portalFolder = Path.GetFullPath(Server.MapPath(PortalSettings.HomeDirectory)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string localImage = Path.GetFullPath(Server.MapPath(image));
+            if (localImage.StartsWith(portalFolder, StringComparison.OrdinalIgnoreCase) && File.Exists(localImage) && localImage != targetFile)
                 File.Copy(localImage, targetFile, true);
         }
 
