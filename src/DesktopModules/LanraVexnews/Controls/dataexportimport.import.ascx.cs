@@ -185,9 +185,8 @@ namespace EvriRen.Modules.LanraVexNews.Controls
                     }
                 }
             }
-            string portalFolder = Path.GetFullPath(Server.MapPath(PortalSettings.HomeDirectory)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string localImage = Path.GetFullPath(Server.MapPath(image));
-            if (localImage.StartsWith(portalFolder, StringComparison.OrdinalIgnoreCase) && File.Exists(localImage) && localImage != targetFile)
+            string localImage = Server.MapPath(image);
+            if (IsInsideFolder(Server.MapPath(PortalSettings.HomeDirectory), localImage) && File.Exists(localImage) && localImage != targetFile)
                 File.Copy(localImage, targetFile, true);
         }
 
