@@ -63,18 +63,18 @@ namespace EvriRen.Modules.LanraVexNews.Controls
             if (this.rblImportModeSelect.SelectedValue == "1")
             {
                 //generalImport
-                tblUplaodXMLFile.Visible = Convert.ToBoolean(true);
-                tblImportExistingFile.Visible = Convert.ToBoolean(false);
-                tblImportFromExistingFile.Visible = Convert.ToBoolean(false);
-                tblSelectAuthorAdCategory.Visible = Convert.ToBoolean(false);
+                tblUplaodXMLFile.Visible = true;
+                tblImportExistingFile.Visible = false;
+                tblImportFromExistingFile.Visible = false;
+                tblSelectAuthorAdCategory.Visible = false;
             }
             else
             {
                 //existingFile
-                tblUplaodXMLFile.Visible = Convert.ToBoolean(false);
-                tblImportExistingFile.Visible = Convert.ToBoolean(true);
-                tblImportFromExistingFile.Visible = Convert.ToBoolean(true);
-                tblSelectAuthorAdCategory.Visible = Convert.ToBoolean(true);
+                tblUplaodXMLFile.Visible = false;
+                tblImportExistingFile.Visible = true;
+                tblImportFromExistingFile.Visible = true;
+                tblSelectAuthorAdCategory.Visible = true;
             }
         }
         protected void btnDeleteExistingXML_Click(object sender, EventArgs e)
@@ -163,36 +163,36 @@ namespace EvriRen.Modules.LanraVexNews.Controls
         {
             rblImportModeSelect.SelectedValue = "1";
             rblImportModeSelect_SelectedIndexChanged(null, null);
-            tblImportModeSelect.Visible = Convert.ToBoolean(true);
-            tblImportUploadHeader.Visible = Convert.ToBoolean(true);
-            tblUploadExcelFile.Visible = Convert.ToBoolean(false);
-            tblImportFromExcelHeader.Visible = Convert.ToBoolean(false);
-            upExportData.Visible = Convert.ToBoolean(false);
+            tblImportModeSelect.Visible = true;
+            tblImportUploadHeader.Visible = true;
+            tblUploadExcelFile.Visible = false;
+            tblImportFromExcelHeader.Visible = false;
+            upExportData.Visible = false;
         }
         protected void lbImportFromExcel_Click(object sender, EventArgs e)
         {
-            tblUploadExcelFile.Visible = Convert.ToBoolean(true);
-            tblSelectAuthorAdCategory.Visible = Convert.ToBoolean(true);
-            tblImportFromExcelHeader.Visible = Convert.ToBoolean(true);
-            tblImportModeSelect.Visible = Convert.ToBoolean(false);
-            tblUplaodXMLFile.Visible = Convert.ToBoolean(false);
-            tblImportExistingFile.Visible = Convert.ToBoolean(false);
-            tblImportFromExistingFile.Visible = Convert.ToBoolean(false);
-            tblImportUploadHeader.Visible = Convert.ToBoolean(false);
-            upExportData.Visible = Convert.ToBoolean(false);
+            tblUploadExcelFile.Visible = true;
+            tblSelectAuthorAdCategory.Visible = true;
+            tblImportFromExcelHeader.Visible = true;
+            tblImportModeSelect.Visible = false;
+            tblUplaodXMLFile.Visible = false;
+            tblImportExistingFile.Visible = false;
+            tblImportFromExistingFile.Visible = false;
+            tblImportUploadHeader.Visible = false;
+            upExportData.Visible = false;
         }
         protected void lbExport_Click(object sender, EventArgs e)
         {
-            tblUploadExcelFile.Visible = Convert.ToBoolean(false);
-            tblSelectAuthorAdCategory.Visible = Convert.ToBoolean(false);
-            tblImportUploadHeader.Visible = Convert.ToBoolean(false);
-            tblImportModeSelect.Visible = Convert.ToBoolean(false);
-            tblUplaodXMLFile.Visible = Convert.ToBoolean(false);
-            tblImportExistingFile.Visible = Convert.ToBoolean(false);
-            tblImportFromExistingFile.Visible = Convert.ToBoolean(false);
-            tblImportResults.Visible = Convert.ToBoolean(false);
-            tblImportFromExcelHeader.Visible = Convert.ToBoolean(false);
-            upExportData.Visible = Convert.ToBoolean(true);
+            tblUploadExcelFile.Visible = false;
+            tblSelectAuthorAdCategory.Visible = false;
+            tblImportUploadHeader.Visible = false;
+            tblImportModeSelect.Visible = false;
+            tblUplaodXMLFile.Visible = false;
+            tblImportExistingFile.Visible = false;
+            tblImportFromExistingFile.Visible = false;
+            tblImportResults.Visible = false;
+            tblImportFromExcelHeader.Visible = false;
+            upExportData.Visible = true;
         }
         protected void UpdatePanel_Unload(object sender, EventArgs e)
         {
