@@ -19,27 +19,26 @@ namespace EvriRen.Modules.LanraVexNews.Controls
     {
         private void ProcessUploadedExcel()
         {
-            var excelf = PortalSettings.HomeDirectory + "LanraVexNews/Import/";
+            var importFolder = PortalSettings.HomeDirectory + "LanraVexNews/Import/";
 
 
-            var fullPath = Server.MapPath(excelf + Path.GetFileName(hfUploadedFile.Value));
-            var ext = Path.GetExtension(excelf + hfUploadedFile.Value);
+            var fullPath = Server.MapPath(importFolder + Path.GetFileName(hfUploadedFile.Value));
 
-            bool isXMLFILE = false, isExcelFile = false;
-            this.TryExcelConnections(fullPath, ref isExcelFile, ref isXMLFILE);
+            bool isExcel2007 = false, isExcel2000 = false;
+            this.TryExcelConnections(fullPath, ref isExcel2000, ref isExcel2007);
 
-            if (isExcelFile || isXMLFILE)
+            if (isExcel2000 || isExcel2007)
             {
                 ltColumnsToImport.Text = string.Empty;
 
                 var connectionString = string.Empty;
 
-                if (isExcelFile)
+                if (isExcel2000)
                 {
-                connectionString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source={0};Extended Properties=\"Excel 8.0;IMEX=1;\"";
+                    connectionString = Constants.CONNSTRING_JET_OLEDB;
                 }
                 else {
-                connectionString = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source={0};Extended Properties=\"Excel 12.0;IMEX=1;\"";
+                    connectionString = Constants.CONNSTRING_ACEOLEDB;
                 }
 
 
