@@ -121,13 +121,13 @@ namespace EvriRen.Modules.LanraVexNews.Controls
                 SetModuleSettings(objSettings.GetModuleSettings(NewsPortalSettings, ModuleId));
 
                 LocalResourceFile = LocalResourceFile.Replace("/DesktopModules/LanraVexnews/Controls/", "");
-                LocalResourceFile = LocalizationHelper.GetResxFile(LocalResourceFile, ((SettingsController.NewsSettings)GetModuleSettings()).CustomResxFolder);
+                LocalResourceFile = LocalizationHelper.GetResxFile(LocalResourceFile, GetModuleSettings().CustomResxFolder);
 
                 bool useNoSkin = NewsPortalSettings != null ? NewsPortalSettings.UseAdminNoSkinUrl : false;
                 liAdminNavigation.Text = GetExportImportMainNavigation(Request, useNoSkin);
 
                 if (!IsPostBack && Request.QueryString["mode"] != null)
-                    switch (Request.QueryString["mode"].ToString().ToLower())
+                    switch (Request.QueryString["mode"].ToLower())
                     {
                         case "xmlexport":
                             lbExport_Click(null, null);
@@ -225,7 +225,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
 
             liTopAdminNavigation.Text = AdminButtons.AdminTopButtons.GenerateHTML(PortalSettings, ModuleId,
                 TabId, UserInfo, true, true, false, string.Empty, Regex.Replace(_ControlPath, "/DesktopModules/LanraVexnews/Controls/", "", RegexOptions.IgnoreCase),
-            NewsPortalSettings.UseAdminNoSkinUrl, ((SettingsController.NewsSettings)GetModuleSettings()).CustomResxFolder);
+            NewsPortalSettings.UseAdminNoSkinUrl, GetModuleSettings().CustomResxFolder);
         }
 
         protected void btnXMLFileUpload_Click(object sender, System.EventArgs e)

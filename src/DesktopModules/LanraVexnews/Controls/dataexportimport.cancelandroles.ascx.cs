@@ -56,8 +56,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls
                     if (AddAdmin == true)
                     {
                         UserController oCtrlUser = new UserController();
-                        UserInfo oDNNUser = new UserInfo();
-                        oDNNUser = oCtrlUser.GetUser(PortalId, 1);
+                        UserInfo oDNNUser = oCtrlUser.GetUser(PortalId, 1);
                         oDNNUser.UserID = 1;
 
                         ddlAuthors.Items.Add(new ListItem(oDNNUser.DisplayName, oDNNUser.UserID.ToString()));
