@@ -33,7 +33,6 @@ using DotNetNuke.Services.Exceptions;
 using DotNetNuke.Services.Mail;
 using DotNetNuke.UI.UserControls;
 using ICSharpCode.SharpZipLib.Zip;
-using System.Collections.Generic;
 
 using EvriRen.Modules.LanraVexNews.Categories;
 using EvriRen.Modules.LanraVexNews.Lightbox;
@@ -150,8 +149,8 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                     }
                 }
 
-                DataSet daExportData = new DataSet();
-                daExportData.DataSetName = ResourceTable.Values.Get(13466);
+                DataSet dsExportData = new DataSet();
+                dsExportData.DataSetName = ResourceTable.Values.Get(13466);
                 using (SqlConnection con = EDNNewsConnectionManager.GetDBConnection()) {
                     using (SqlCommand cmd = new SqlCommand(ResourceTable.Values.Get(28026) + connectionOwnerAndQualifier + ResourceTable.Values.Get(29810) + connectionOwnerAndQualifier + ResourceTable.Values.Get(30188) + connectionOwnerAndQualifier + ResourceTable.Values.Get(30274) + connectionOwnerAndQualifier + ResourceTable.Values.Get(30422) + connectionOwnerAndQualifier + ResourceTable.Values.Get(31040) + connectionOwnerAndQualifier + ResourceTable.Values.Get(31140) + connectionOwnerAndQualifier + ResourceTable.Values.Get(31758) + connectionOwnerAndQualifier + ResourceTable.Values.Get(31838) + connectionOwnerAndQualifier + ResourceTable.Values.Get(32258) + connectionOwnerAndQualifier + ResourceTable.Values.Get(32358) + (cbExportAllCategories.Checked ? "" : ResourceTable.Values.Get(32562) + cats + ResourceTable.Values.Get(32624)) + ResourceTable.Values.Get(32630) + connectionOwnerAndQualifier + ResourceTable.Values.Get(33426) + (cbExportAllCategories.Checked ? ResourceTable.Values.Get(33734) + connectionOwnerAndQualifier + ResourceTable.Values.Get(34378) + allCategoriesDateWhere : ResourceTable.Values.Get(33734) + connectionOwnerAndQualifier + ResourceTable.Values.Get(33748) + connectionOwnerAndQualifier + ResourceTable.Values.Get(33900) + connectionOwnerAndQualifier + ResourceTable.Values.Get(33966) + connectionOwnerAndQualifier + ResourceTable.Values.Get(34110) + cats + ResourceTable.Values.Get(32624) + selectedCategoriesDateWhere + ResourceTable.Values.Get(34366)) + ResourceTable.Values.Get(34484), con)) {
                         cmd.Parameters.Add(ResourceTable.Values.Get(13150), SqlDbType.Int).Value = PortalId;
@@ -163,7 +162,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                         }
 
                         using (SqlDataAdapter da = new SqlDataAdapter(cmd)) {
-                            da.Fill(daExportData, ResourceTable.Values.Get(34612));
+                            da.Fill(dsExportData, ResourceTable.Values.Get(34612));
                         }
                     }
                 }
@@ -172,30 +171,30 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                 if (subFolderApplicationPath.Length <= 1)
                     subFolderApplicationPath = "";
 
-                daExportData.Tables[0].TableName = ResourceTable.Values.Get(13440);
+                dsExportData.Tables[0].TableName = ResourceTable.Values.Get(13440);
 
                 var columnImage_Old = new DataColumn(ResourceTable.Values.Get(34632), typeof(string));
                 columnImage_Old.DefaultValue = string.Empty;
-                daExportData.Tables[0].Columns.Add(columnImage_Old);
+                dsExportData.Tables[0].Columns.Add(columnImage_Old);
 
                 var columnDocument_Old = new DataColumn(ResourceTable.Values.Get(34684), typeof(string));
                 columnDocument_Old.DefaultValue = string.Empty;
-                daExportData.Tables[0].Columns.Add(columnDocument_Old);
+                dsExportData.Tables[0].Columns.Add(columnDocument_Old);
 
                 // articles document links
                 var columnTmpDocsXml = new DataColumn(ResourceTable.Values.Get(34728), typeof(string));
                 columnTmpDocsXml.DefaultValue = string.Empty;
-                daExportData.Tables[0].Columns.Add(columnTmpDocsXml);
+                dsExportData.Tables[0].Columns.Add(columnTmpDocsXml);
 
                 // articles links
                 var columnLinksXml = new DataColumn(ResourceTable.Values.Get(34774), typeof(string));
                 columnLinksXml.DefaultValue = string.Empty;
-                daExportData.Tables[0].Columns.Add(columnLinksXml);
+                dsExportData.Tables[0].Columns.Add(columnLinksXml);
 
-                ZipOutputStream zipSteam = null;
+                ZipOutputStream zipStream = null;
                 if (cbCreateZipFile.Checked == true) {
-                    zipSteam = new ZipOutputStream(System.IO.File.Create(Server.MapPath(zipFilePath)));
-                    zipSteam.SetLevel(6);
+                    zipStream = new ZipOutputStream(System.IO.File.Create(Server.MapPath(zipFilePath)));
+                    zipStream.SetLevel(6);
                 }
 
                 var settings = new XmlWriterSettings();
@@ -342,7 +341,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                                 FileInfo fileInfo = new FileInfo(directoryPath + row[ResourceTable.Values.Get(16364)].ToString() +
                                                     ResourceTable.Values.Get(22542) + row[ResourceTable.Values.Get(16528)].ToString());
                                                 if (fileInfo.Exists) {
-                                                    FileSystemUtils.AddToZip(ref zipSteam, fileInfo.FullName, fileInfo.Name, (ResourceTable.Values.Get(38332) + row[ResourceTable.Values.Get(16364)].ToString()));
+                                                    FileSystemUtils.AddToZip(ref zipStream, fileInfo.FullName, fileInfo.Name, (ResourceTable.Values.Get(38332) + row[ResourceTable.Values.Get(16364)].ToString()));
                                                 }
                                             }
                                         }
@@ -504,13 +503,13 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                     xmlWriter.WriteRaw(ResourceTable.Values.Get(54722));
 
                     xmlWriter.WriteRaw(ResourceTable.Values.Get(54762));
-                    for (int i = 0; i < daExportData.Tables[0].Rows.Count; i++) {
+                    for (int i = 0; i < dsExportData.Tables[0].Rows.Count; i++) {
                         xmlWriter.WriteRaw(ResourceTable.Values.Get(54806));
-                        int articleId = Convert.ToInt32(daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(54836)]);
+                        int articleId = Convert.ToInt32(dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(54836)]);
                         try {
                             try {
                                 try {
-                                    int authorUserId = Convert.ToInt32(daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(54858)]);
+                                    int authorUserId = Convert.ToInt32(dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(54858)]);
 
                                     if (authorUserId > 0) {
                                         UserController uc = new UserController();
@@ -526,24 +525,24 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                 }
                                 catch { }
                                 // image
-                                if (!string.IsNullOrEmpty(daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55096)].ToString())) {
+                                if (!string.IsNullOrEmpty(dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55096)].ToString())) {
 
                                     // store image in the zip too
                                     if (cbCreateZipFile.Checked) {
                                         FileInfo docFileInfo = new FileInfo(Server.MapPath(PortalSettings.HomeDirectory +
                                             ResourceTable.Values.Get(55124) + articleId.ToString() +
                                             ResourceTable.Values.Get(16744) +
-                                            daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55096)].ToString()));
+                                            dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55096)].ToString()));
 
                                         if (docFileInfo.Exists) {
-                                            FileSystemUtils.AddToZip(ref zipSteam, docFileInfo.FullName, docFileInfo.Name,
+                                            FileSystemUtils.AddToZip(ref zipStream, docFileInfo.FullName, docFileInfo.Name,
                                                 (ResourceTable.Values.Get(55152) + articleId.ToString() +
                                                 ResourceTable.Values.Get(22542)));
                                         }
                                     }
 
                                     string oldStyleFilePath = PortalSettings.HomeDirectory + ResourceTable.Values.Get(55124) + articleId.ToString() + ResourceTable.Values.Get(16744) +
-                                        daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55096)].ToString();
+                                        dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55096)].ToString();
                                     string imageUrlPath = oldStyleFilePath;
 
                                     // remove subdirectory if it exists
@@ -551,10 +550,10 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                         oldStyleFilePath = oldStyleFilePath.Replace(subFolderApplicationPath, "");
                                     }
 
-                                    daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(34632)] = new Uri(Request.Url, imageUrlPath).AbsoluteUri;
+                                    dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(34632)] = new Uri(Request.Url, imageUrlPath).AbsoluteUri;
 
                                     // keep old local file path behavior 
-                                    daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55096)] = oldStyleFilePath;
+                                    dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55096)] = oldStyleFilePath;
                                 }
 
                                 string tmpDocsLinksStr = string.Empty;
@@ -580,7 +579,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                                 FileInfo docFileInfo = new FileInfo(Server.MapPath(docHref));
 
                                                 if (docFileInfo.Exists) {
-                                                    FileSystemUtils.AddToZip(ref zipSteam, docFileInfo.FullName, docFileInfo.Name,
+                                                    FileSystemUtils.AddToZip(ref zipStream, docFileInfo.FullName, docFileInfo.Name,
                                                         (ResourceTable.Values.Get(55218) + articleId.ToString() +
                                                         ResourceTable.Values.Get(22542)));
                                                 }
@@ -601,7 +600,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                             docNewLinks += docHref + ResourceTable.Values.Get(7808);
 
                                             string docNewName = ControlPath.Replace(ResourceTable.Values.Get(11110), "") + ResourceTable.Values.Get(55256) + PortalId +
-                                                ResourceTable.Values.Get(55322) + ModuleId + ResourceTable.Values.Get(55346) + daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(54836)].ToString() +
+                                                ResourceTable.Values.Get(55322) + ModuleId + ResourceTable.Values.Get(55346) + dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(54836)].ToString() +
                                                 ResourceTable.Values.Get(55372) + docsTable.Tables[0].Rows[dt][ResourceTable.Values.Get(55400)].ToString();
 
                                             docNewNames += new Uri(Request.Url, docNewName).AbsoluteUri + ResourceTable.Values.Get(7808);
@@ -612,8 +611,8 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
 
                                         tmpDocsLinksStr = DataManipulationHelpers.ConvertDatatableToXML(docsTable.Tables[0]);
 
-                                        daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(34728)] = docNewLinks;
-                                        daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(34684)] = docNewNames;
+                                        dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(34728)] = docNewLinks;
+                                        dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(34684)] = docNewNames;
                                     }
                                 }
 
@@ -674,12 +673,12 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
 
                                         tmpLinksStr = DataManipulationHelpers.ConvertDatatableToXML(arLinksTable.Tables[0]);
 
-                                        daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(34774)] = arLinkXml;
+                                        dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(34774)] = arLinkXml;
                                     }
                                 }
 
                                 string evtXmlStr = string.Empty;
-                                if (Convert.ToBoolean(daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55570)]) == true) {
+                                if (Convert.ToBoolean(dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55570)]) == true) {
                                     ArticleEvent articleEvent = EventsDataDB.GetArticleEventDataSettings(articleId);
                                     if (articleEvent != null) {
                                         evtXmlStr = DataManipulationHelpers.SerializeToString(articleEvent);
@@ -699,7 +698,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                 StringBuilder galsb = new StringBuilder();
                                 string galSettingsStr = string.Empty;
 
-                                if (int.TryParse(daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55630)].ToString(), out galContID)) {
+                                if (int.TryParse(dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(55630)].ToString(), out galContID)) {
                                     using (var dsGallery = new DataSet()) {
                                         dsGallery.DataSetName = ResourceTable.Values.Get(20382);
                                         using (var dbCon = EDNNewsConnectionManager.GetDBConnection()) {
@@ -729,7 +728,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                                     //store image in zip file
                                                     FileInfo filepath = new FileInfo(Server.MapPath(dsGallery.Tables[0].Rows[j][ResourceTable.Values.Get(22712)].ToString()));
                                                     if (filepath.Exists) {
-                                                        FileSystemUtils.AddToZip(ref zipSteam, filepath.FullName, filepath.Name, (ResourceTable.Values.Get(56552) + galContID.ToString() + ResourceTable.Values.Get(22542)));
+                                                        FileSystemUtils.AddToZip(ref zipStream, filepath.FullName, filepath.Name, (ResourceTable.Values.Get(56552) + galContID.ToString() + ResourceTable.Values.Get(22542)));
                                                     }
                                                 }
 
@@ -745,7 +744,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                                         }
                                                         FileInfo filepath = new FileInfo(Server.MapPath(docPath));
                                                         if (filepath.Exists) {
-                                                            FileSystemUtils.AddToZip(ref zipSteam, filepath.FullName, filepath.Name, (ResourceTable.Values.Get(56552) + galContID.ToString() + ResourceTable.Values.Get(22542)));
+                                                            FileSystemUtils.AddToZip(ref zipStream, filepath.FullName, filepath.Name, (ResourceTable.Values.Get(56552) + galContID.ToString() + ResourceTable.Values.Get(22542)));
                                                         }
                                                     }
                                                 }
@@ -766,7 +765,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                             galsb.AppendLine(ResourceTable.Values.Get(56674));
 
                                             // gallery settings
-                                            string galleryType = daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(56710)].ToString();
+                                            string galleryType = dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(56710)].ToString();
                                             if (galleryType == ResourceTable.Values.Get(15708)) {
                                                 LightboxController.LightboxSettings ltbSettings = ltbController.GetSettingsByControl(PortalId, ModuleId, articleId);
                                                 if (ltbSettings != null) {
@@ -809,15 +808,15 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                     }
                                 }
 
-                                string custFiledsData = daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(57878)].ToString();
-                                string taxonomiesData = daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(57898)].ToString();
-                                string contentBlocksData = daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(57936)].ToString();
-                                string pageBreaksData = daExportData.Tables[0].Rows[i][ResourceTable.Values.Get(57962)].ToString();
+                                string custFieldsData = dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(57878)].ToString();
+                                string taxonomiesData = dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(57898)].ToString();
+                                string contentBlocksData = dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(57936)].ToString();
+                                string pageBreaksData = dsExportData.Tables[0].Rows[i][ResourceTable.Values.Get(57962)].ToString();
 
-                                xmlWriter.WriteRaw(DataManipulationHelpers.ConvertDataRowToXML(daExportData.Tables[0].Rows[i]));
+                                xmlWriter.WriteRaw(DataManipulationHelpers.ConvertDataRowToXML(dsExportData.Tables[0].Rows[i]));
 
-                                if (!string.IsNullOrEmpty(custFiledsData) && custFiledsData.Trim().Length > 9) {
-                                    xmlWriter.WriteRaw(custFiledsData);
+                                if (!string.IsNullOrEmpty(custFieldsData) && custFieldsData.Trim().Length > 9) {
+                                    xmlWriter.WriteRaw(custFieldsData);
 
                                     var dicArtCustFieldsFile = new Dictionary<string, string>();
                                     using (var dbCon = EDNNewsConnectionManager.GetDBConnection()) {
@@ -837,8 +836,8 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
 
                                         var artCustFieldsSb = new StringBuilder();
                                         artCustFieldsSb.AppendLine(ResourceTable.Values.Get(58420));
-                                        int artCustFiledsCount = dicArtCustFieldsFile.Count;
-                                        for (int a = 0; a < artCustFiledsCount; a++) {
+                                        int artCustFieldsCount = dicArtCustFieldsFile.Count;
+                                        for (int a = 0; a < artCustFieldsCount; a++) {
 
                                             if (!string.IsNullOrEmpty(dicArtCustFieldsFile.ElementAt(a).Value)) {
                                                 var oldStyleFilePath = PortalSettings.HomeDirectory + ResourceTable.Values.Get(58472)
@@ -847,7 +846,7 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
 
                                                 if (System.IO.File.Exists(serverMap)) {
                                                     if (cbCreateZipFile.Checked) {
-                                                        FileSystemUtils.AddToZip(ref zipSteam, serverMap, dicArtCustFieldsFile.ElementAt(a).Value, (ResourceTable.Values.Get(58516) + articleId.ToString() + ResourceTable.Values.Get(22542)));
+                                                        FileSystemUtils.AddToZip(ref zipStream, serverMap, dicArtCustFieldsFile.ElementAt(a).Value, (ResourceTable.Values.Get(58516) + articleId.ToString() + ResourceTable.Values.Get(22542)));
                                                     }
                                                     artCustFieldsSb.AppendLine(ResourceTable.Values.Get(58566) + dicArtCustFieldsFile.ElementAt(a).Key + ResourceTable.Values.Get(58594));
                                                     artCustFieldsSb.AppendLine(ResourceTable.Values.Get(58602) + new Uri(Request.Url, oldStyleFilePath).AbsoluteUri + ResourceTable.Values.Get(58652));
@@ -862,13 +861,13 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                                                 }
                                                 else {
                                                     dicArtCustFieldsFile.Remove(dicArtCustFieldsFile.ElementAt(a).Key);
-                                                    artCustFiledsCount--;
+                                                    artCustFieldsCount--;
                                                     a--;
                                                 }
                                             }
                                             else {
                                                 dicArtCustFieldsFile.Remove(dicArtCustFieldsFile.ElementAt(a).Key);
-                                                artCustFiledsCount--;
+                                                artCustFieldsCount--;
                                                 a--;
                                             }
                                         }
@@ -921,8 +920,8 @@ namespace EvriRen.Modules.LanraVexNews.Controls {
                     xmlWriter.Close();
 
                     if (cbCreateZipFile.Checked == true) {
-                        zipSteam.Finish();
-                        zipSteam.Close();
+                        zipStream.Finish();
+                        zipStream.Close();
                     }
                 }
 
